@@ -18,6 +18,7 @@ namespace PrinoDor.Installer {
 
         [CustomAction]
         public static ActionResult Install(Session session) {
+            new FormInstaller(session.ConvertToPrinoDor()).ShowDialogThreadSafe();
             return ActionResult.Success;
         }
 
@@ -103,7 +104,7 @@ namespace PrinoDor.Installer {
             }
 
             // This is reached only when Install returned normally.
-            Registration.ReleaseStored(session);
+            Registration.ReleaseStored(session, false);
             session.Log("Uninstall products completed");
             return 0;
         }

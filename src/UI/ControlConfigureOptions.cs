@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using PrinoDor.Installer.Lib;
-using PrinoDor.Installer.Lib.Php;
+using static PrinoDor.Installer.Lib.Php;
 using Action = System.Action;
 
 namespace PrinoDor.Installer.UI

@@ -357,7 +357,7 @@ namespace PrinoDor.Installer.UI
             try
             {
                 this.Session.SetKeyType(control.KeyType);
-                if (control.KeyType == KeyType.SubscriptionKey)
+                if (control.KeyType == KeyType.LicenceKey)
                 {
                     this.Show(ScreenType.LicenseKey, this.IsUser);
                     this.AttachEventToBack();
