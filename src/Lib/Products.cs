@@ -53,8 +53,8 @@ namespace PrinoDor.Installer.Lib
             var lines = products.Split('\n');
             foreach (var line in lines)
             {
-                var lineSplit = line.Split('/');
-                // Lines without a '/' are skipped. Only the first two segments are used.
+                var lineSplit = line.Split(new[] { '/' }, 2);
+                // Lines without a '/' are skipped. The folder is everything after the first '/'.
                 if (lineSplit.Length >= 2)
                 {
                     lock (known)
