@@ -77,6 +77,36 @@ namespace PrinoDor.Installer.Tests
         }
 
         [Fact]
+        public void InstallOptions_ReplaceRemovesTheInstalledPhpWhenMoreIsAdded()
+        {
+            const string added = "php-8.3.1-Win32-x64.zip";
+            var installed = Directory.CreateDirectory(Path.Combine(Temp, "php-8.2.9-Win32-x64")).FullName;
+            using (var repository = Serving("8.2.9", "8.3.1"))
+            {
+                string hash;
+                using (var sha = System.Security.Cryptography.SHA256.Create())
+                using (var archive = System.IO.File.OpenRead(Path.Combine(repository.Dir, "php", "8.2", "8.2.9", "php-8.2.9-Win32-x64.zip")))
+                    hash = string.Concat(sha.ComputeHash(archive).Select(b => b.ToString("x2")));
+                Utils.AddRegistryValue(Key, "InstalledProducts", hash + "/" + installed);
+                Ui.Run(() =>
+                {
+                    var form = EnterToken(Token);
+                    var screen = Assert.IsType<ControlProducts>(form.CurrentControl);
+                    File(screen.Products, added).Flags["InstallFolder"] = Temp;
+                    Ui.ClickFile(screen, added);
+                    Ui.Click(screen, "buttonUpdate");
+
+                    Ui.Click(Assert.IsType<ControlInstallOptions>(form.CurrentControl), "buttonReplace");
+                    var configure = Assert.IsType<ControlConfigure>(form.CurrentControl);
+                    Ui.Click(configure, "buttonModulesOpen");
+                    Assert.Equal(new[] { "Update" }, Ui.ClosingMessageBoxes(() => Ui.Click(configure, "buttonUpdate")));
+                });
+            }
+            Assert.False(Directory.Exists(installed));
+            Assert.Equal(Path.Combine(Temp, "php-8.3.1-Win32-x64"), Products.GetInstalledProducts().Single().Folder);
+        }
+
+        [Fact]
         public void DotNetInstaller_IsRecordedFoundWhileRegisteredAndRemovedWithMsiexec()
         {
             // msiexec /i registers the ProductCode, /x removes it, as on Windows

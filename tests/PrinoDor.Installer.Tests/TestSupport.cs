@@ -97,7 +97,7 @@ namespace PrinoDor.Installer.Tests
                     using (var writer = new StreamWriter(archive.CreateEntry(name).Open()))
                         writer.Write(text);
                 }
-                Add("php.exe", "MZ");
+                Add("php.exe", "MZ " + Path.GetFileName(path));
                 Add("php.ini-development", ini);
                 Add("php.ini-production", ini);
                 Add("dev/php8.lib", "lib");
