@@ -20,8 +20,9 @@ using Xunit;
 namespace PrinoDor.Installer.Tests
 {
     /// <summary>
-    /// Every test starts with an empty machine registry of its own (Mono keeps it under
-    /// MONO_REGISTRY_PATH) and a fresh temp folder.
+    /// The tests keep a machine registry of their own (Mono keeps it under MONO_REGISTRY_PATH);
+    /// each starts with no installer key, none of the Uninstall keys tests register, and a fresh
+    /// temp folder.
     /// </summary>
     public abstract class TestBase : IDisposable
     {
@@ -34,15 +35,20 @@ namespace PrinoDor.Installer.Tests
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "prinodor-tests", "registry-" + Process.GetCurrentProcess().Id));
         }
 
+        private const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
+        private static readonly HashSet<string> Registered = new HashSet<string>();
+
         protected TestBase()
         {
-            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE", false);
+            Dispose();
             Directory.CreateDirectory(Temp);
         }
 
-        public virtual void Dispose()
+        public void Dispose()
         {
-            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE", false);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\PrinoDor", false);
+            foreach (var id in Registered.ToList())
+                UnregisterUninstallKey(id);
         }
 
         protected const string Token = "token-1";
@@ -72,7 +78,8 @@ namespace PrinoDor.Installer.Tests
         /// <summary>Registers an id the way Windows does once an installer ran.</summary>
         protected static void RegisterUninstallKey(string id, string displayName = null, string bundleCachePath = null)
         {
-            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + id))
+            Registered.Add(id);
+            using (var key = Registry.LocalMachine.CreateSubKey(Uninstall + id))
             {
                 if (displayName != null)
                     key.SetValue("DisplayName", displayName);
@@ -83,7 +90,8 @@ namespace PrinoDor.Installer.Tests
 
         protected static void UnregisterUninstallKey(string id)
         {
-            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + id, false);
+            Registered.Remove(id);
+            Registry.LocalMachine.DeleteSubKeyTree(Uninstall + id, false);
         }
 
         /// <summary>A PHP archive laid out as PHP ships it for Windows.</summary>
