@@ -39,6 +39,16 @@ namespace PrinoDor.Installer.Tests
         private static ProductFile File(IEnumerable<Product> products, string name)
             => products.SelectMany(p => p.Versions).SelectMany(v => v.SubVersions).SelectMany(s => s.Files).Single(f => f.Name == name);
 
+        /// <summary>Picks the PHP archive on the Products screen, to go into the temp folder, and goes on.</summary>
+        private void ChoosePhp(FormInstaller form, string archive)
+        {
+            var screen = Assert.IsType<ControlProducts>(form.CurrentControl);
+            // The folder the user picks with Change
+            File(screen.Products, archive).Flags["InstallFolder"] = Temp;
+            Ui.ClickFile(screen, archive);
+            Ui.Click(screen, "buttonUpdate");
+        }
+
         [Fact]
         public void ConfigurePhp_WritesTheTickedModulesAndIsFoundInstalledAgain()
         {
@@ -48,11 +58,7 @@ namespace PrinoDor.Installer.Tests
                 Ui.Run(() =>
                 {
                     var form = EnterToken(Token);
-                    var screen = Assert.IsType<ControlProducts>(form.CurrentControl);
-                    // The folder the user picks with Change
-                    File(screen.Products, archive).Flags["InstallFolder"] = Temp;
-                    Ui.ClickFile(screen, archive);
-                    Ui.Click(screen, "buttonUpdate");
+                    ChoosePhp(form, archive);
 
                     var configure = Assert.IsType<ControlConfigure>(form.CurrentControl);
                     Assert.False(Ui.Find<Button>(configure, "buttonUpdate").Enabled);
@@ -91,10 +97,7 @@ namespace PrinoDor.Installer.Tests
                 Ui.Run(() =>
                 {
                     var form = EnterToken(Token);
-                    var screen = Assert.IsType<ControlProducts>(form.CurrentControl);
-                    File(screen.Products, added).Flags["InstallFolder"] = Temp;
-                    Ui.ClickFile(screen, added);
-                    Ui.Click(screen, "buttonUpdate");
+                    ChoosePhp(form, added);
 
                     Ui.Click(Assert.IsType<ControlInstallOptions>(form.CurrentControl), "buttonReplace");
                     var configure = Assert.IsType<ControlConfigure>(form.CurrentControl);
