@@ -151,7 +151,22 @@ namespace PrinoDor.Installer.Lib
                 string newFolderName = $"{folderName}_{timestamp}";
 
                 string backupPath = Path.Combine(backupFolder, newFolderName);
-                Directory.Move(path, backupPath);
+                // Move can't cross drives, so a folder on another drive than the backups is copied
+                // there and then deleted.
+                try
+                {
+                    Directory.Move(path, backupPath);
+                }
+                catch (IOException) when (!Directory.Exists(backupPath))
+                {
+                    string source = path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                    Directory.CreateDirectory(backupPath);
+                    foreach (string folder in Directory.GetDirectories(source, "*", SearchOption.AllDirectories))
+                        Directory.CreateDirectory(backupPath + folder.Substring(source.Length));
+                    foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+                        File.Copy(file, backupPath + file.Substring(source.Length));
+                    Directory.Delete(source, true);
+                }
             }
         }
         public static string GetTempFilePath(string fileName)
@@ -161,17 +176,18 @@ namespace PrinoDor.Installer.Lib
         public static string ExtractZip(string zipFilePath, string extractionPath)
         {
             EnsureDirectoryExists(extractionPath);
-            // Extracts into a fresh random temp folder first so the archive's layout can be
-            // inspected before anything lands under extractionPath.
-            string tempPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            // Extracts into a fresh random folder inside extractionPath first so the archive's
+            // layout can be inspected before anything lands there; being on the same drive, it can
+            // then be moved into place.
+            string tempPath = Path.Combine(extractionPath, Path.GetRandomFileName());
             Directory.CreateDirectory(tempPath);
             ZipFile.ExtractToDirectory(zipFilePath, tempPath);
 
             var directories = Directory.GetDirectories(tempPath);
 
-            // A single top-level folder is treated as a wrapper and renamed to the zip's base
-            // name, e.g. "tool.zip" holding "tool-1.2/" ends up as extractionPath\tool.
-            if (directories.Length == 1) // Wrapped
+            // A single top-level folder with no files beside it is treated as a wrapper and renamed
+            // to the zip's base name, e.g. "tool.zip" holding "tool-1.2/" ends up as extractionPath\tool.
+            if (directories.Length == 1 && Directory.GetFiles(tempPath).Length == 0) // Wrapped
             {
                 string zipFileName = Path.GetFileNameWithoutExtension(zipFilePath);
                 string singleFolderName = Path.GetFileName(directories[0]);
@@ -180,7 +196,7 @@ namespace PrinoDor.Installer.Lib
 
                 return zipFileName;
             }
-            else if (directories.Length > 1) //Unwrapped
+            else if (directories.Length > 0) //Unwrapped
             {
                 string zipFileName = Path.GetFileNameWithoutExtension(zipFilePath);
                 Directory.Move(tempPath, Path.Combine(extractionPath, zipFileName));
@@ -188,7 +204,7 @@ namespace PrinoDor.Installer.Lib
             }
 
             // An archive holding only files at its root, or nothing, returns null and leaves its
-            // contents in the temp folder.
+            // contents in the random folder.
             return null;
         }
         public static void DeleteRegistryPath(string registryKey, bool isUser = false)
@@ -285,15 +301,14 @@ namespace PrinoDor.Installer.Lib
            ? Environment.GetEnvironmentVariable(envPathKey, EnvironmentVariableTarget.User)
            : Environment.GetEnvironmentVariable(envPathKey, EnvironmentVariableTarget.Machine);
 
-            // An empty or unset Path is left alone rather than being set to just newPath; the
-            // duplicate check compares whole entries without trimming and ignores case.
-            if (string.IsNullOrEmpty(currentPath) ||
-           currentPath.Split(';').Contains(newPath, StringComparer.OrdinalIgnoreCase))
+            // An empty or unset Path is set to just newPath; the duplicate check compares whole
+            // entries without trimming and ignores case.
+            if ((currentPath ?? string.Empty).Split(';').Contains(newPath, StringComparer.OrdinalIgnoreCase))
             {
                 return;
             }
 
-            string updatedPath = currentPath + ";" + newPath;
+            string updatedPath = string.IsNullOrEmpty(currentPath) ? newPath : currentPath + ";" + newPath;
 
             if (isUser)
             {

@@ -107,7 +107,8 @@ namespace PrinoDor.Installer.Lib
                 if (file.Flags["IsInstalled"] != null)
                 {
                     isInstalled = Convert.ToBoolean(file.Flags["IsInstalled"]);
-                    res.InstalledCount++;
+                    if (isInstalled)
+                        res.InstalledCount++;
                 }
 
                 if (isChecked && !isInstalled)
@@ -695,6 +696,7 @@ namespace PrinoDor.Installer.Lib
             if (string.IsNullOrEmpty(iniFile))
             {
                 _session.Log($"PHP INI file not found in the archive.");
+                Directory.Delete(tempPath, true);
                 throw new Exception($"PHP INI file not found in the archive.");
             }
 
@@ -702,11 +704,14 @@ namespace PrinoDor.Installer.Lib
             _session.Log($"Found {modules.Count} PHP modules in the INI file.");
             progress?.Invoke($"Extracted {modules.Count} PHP modules from {productFile.Name}");
 
-            return new Php.IniFile
+            var phpIniFile = new Php.IniFile
             {
                 Modules = modules,
                 Content = File.ReadAllText(iniFile)
             };
+            // The downloaded archive and the ini file extracted beside it are no longer needed.
+            Directory.Delete(tempPath, true);
+            return phpIniFile;
         }
 
         internal string CreatePhpIniFile(string content, List<Php.Module> modules)

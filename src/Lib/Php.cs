@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -30,15 +31,21 @@ namespace PrinoDor.Installer.Lib
             RegexOptions.IgnoreCase);
 
         /// <summary>
-        /// The first of iniFiles, in that order, that the archive holds, extracted; null when it holds none.
+        /// The first of iniFiles, in that order, that the archive holds, extracted beside the archive;
+        /// null when it holds none.
         /// </summary>
         public static string GetPhpIniFile(string archivePath, string[] iniFiles)
         {
-            List<string> names;
             using (var archive = ZipFile.OpenRead(archivePath))
-                names = archive.Entries.Select(entry => entry.Name).ToList();
-            var iniFile = iniFiles.FirstOrDefault(name => names.Contains(name, StringComparer.OrdinalIgnoreCase));
-            return iniFile == null ? null : Utils.ExtractFile(archivePath, iniFile);
+            {
+                var entry = iniFiles.Select(name => archive.Entries.FirstOrDefault(e => e.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
+                    .FirstOrDefault(e => e != null);
+                if (entry == null)
+                    return null;
+                var path = Path.Combine(Path.GetDirectoryName(archivePath), entry.Name);
+                entry.ExtractToFile(path, true);
+                return path;
+            }
         }
 
         /// <summary>

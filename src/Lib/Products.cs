@@ -110,12 +110,11 @@ namespace PrinoDor.Installer.Lib
             var known = KnownRecords(isUser);
             var newEntries = products.Select(p => $"{p.Hash}/{p.Folder}").ToList();
             var newHashes = new HashSet<string>(products.Select(p => p.Hash));
-            var current = Utils.GetRegistryValue("SOFTWARE\\PrinoDor\\Installer", "InstalledProducts", isUser) ?? string.Empty;
             // Reading, merging, writing and marking as known happen under one lock, so two saves
-            // in this process cannot drop each other's lines. The registry read itself happens
-            // before the lock is taken.
+            // in this process cannot drop each other's lines.
             lock (known)
             {
+                var current = Utils.GetRegistryValue("SOFTWARE\\PrinoDor\\Installer", "InstalledProducts", isUser) ?? string.Empty;
                 foreach (var entry in current.Split('\n'))
                 {
                     // Example: the registry holds "a/x\nb/y" and products is [a/z]. If b is known

@@ -110,6 +110,39 @@ namespace PrinoDor.Installer.Tests
         }
 
         [Fact]
+        public void PhpArchive_WithOneFolderBesideItsFilesIsInstalledWholeOnAnotherDriveAndRemoved()
+        {
+            // /dev/shm is another file system than the temp folder and the backups
+            var folder = Directory.CreateDirectory(Path.Combine("/dev/shm", Path.GetRandomFileName())).FullName;
+            try
+            {
+                var zip = Path.Combine(Temp, "php.zip");
+                using (var archive = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
+                {
+                    archive.CreateEntry("php.exe");
+                    archive.CreateEntry("ext/php_curl.dll");
+                }
+                var bytes = System.IO.File.ReadAllBytes(zip);
+                var file = new ProductFile { Name = "php-8.3.1-nts.zip", Url = "https://repository.example/php.zip", Hash = "h" };
+                var installer = new Lib.Installer(Session);
+                installer.InstallFile(file, folder, new InstallationOptions(),
+                    client: Answering(r => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) }));
+                var installed = Path.Combine(folder, "php-8.3.1-nts");
+                Assert.True(System.IO.File.Exists(Path.Combine(installed, "php.exe")));
+                Assert.True(System.IO.File.Exists(Path.Combine(installed, "ext", "php_curl.dll")));
+
+                installer.UninstallFile(file, new InstallationOptions());
+                Assert.Empty(Directory.GetFileSystemEntries(folder));
+                var backups = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PrinoDorInstaller", "Backups");
+                Assert.Contains(Directory.GetFiles(backups, "php_curl.dll", SearchOption.AllDirectories), f => f.Contains("php-8.3.1-nts_"));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
         public void DotNetInstaller_IsRecordedFoundWhileRegisteredAndRemovedWithMsiexec()
         {
             // msiexec /i registers the ProductCode, /x removes it, as on Windows
