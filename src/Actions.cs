@@ -135,6 +135,7 @@ namespace PrinoDor.Installer {
                     form.TopMost = false;
                 };
                 form.ShowDialog();
+                form.Dispose();
                 session.Log(@"Uninstall result: " + form.UninstallViewResult);
                 return form.UninstallViewResult ? ActionResult.Success : ActionResult.Failure;
             }

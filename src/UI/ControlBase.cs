@@ -43,7 +43,7 @@ namespace PrinoDor.Installer.UI
         public void Close() {
             if (this.OnClosed != null) {
                 this.OnClosed(this, EventArgs.Empty);
-                this.OnClosed -= null;
+                this.OnClosed = null;
             }
         }
 
@@ -52,7 +52,7 @@ namespace PrinoDor.Installer.UI
             if (this.OnBack != null)
             {
                 this.OnBack(this, EventArgs.Empty);
-                this.OnBack -= null;
+                this.OnBack = null;
             }
         }
 

@@ -391,6 +391,8 @@ namespace PrinoDor.Installer.UI
             {
                 textBoxInfo.Text = "Green products are installed. Another php is in " + string.Join(",", unknownInstalledProducts.Select(p => p.Folder));
             }
+            else
+                textBoxInfo.Text = "Green products are installed";
 
             buttonUpdate.Enabled = CheckIfSomethingChanged();
         }

@@ -96,7 +96,7 @@ namespace PrinoDor.Installer.UI
         public void ShowThreadSafe(Action act = null)
         {
             // Windows Forms needs an STA thread. From another thread, the form opens on a new STA
-            // thread and the caller returns at once.
+            // thread, which runs its message loop until the form closes, and the caller returns at once.
             if (Thread.CurrentThread.GetApartmentState() != ApartmentState.STA)
             {
                 Thread thr = new Thread(() =>
@@ -104,6 +104,7 @@ namespace PrinoDor.Installer.UI
                     base.Show();
                     System.Threading.Thread.Sleep(1000);
                     act?.Invoke();
+                    Application.Run(this);
                 });
                 thr.SetApartmentState(ApartmentState.STA);
                 thr.Start();

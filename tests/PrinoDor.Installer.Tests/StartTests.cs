@@ -45,6 +45,19 @@ namespace PrinoDor.Installer.Tests
             Assert.Equal(ActionResult.Success, result);
         }
 
+        [Fact]
+        public void ShowFromAWorkerThread_KeepsTheWindowAnswering()
+        {
+            var form = new FormBase();
+            form.ShowThreadSafe();
+            // Past the show's one-second pause
+            System.Threading.Thread.Sleep(2000);
+            var answered = form.BeginInvoke(new Action(() => { })).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(10));
+            if (answered)
+                form.Invoke(new Action(form.Close));
+            Assert.True(answered);
+        }
+
         private string InstallPhp()
         {
             var folder = Directory.CreateDirectory(Path.Combine(Temp, "php-8.3.1")).FullName;
