@@ -444,7 +444,7 @@ namespace PrinoDor.Installer.UI
         }
 
         /// <summary>
-        /// Throws until modules are loaded, and ConfigureControl shows the message. With no ini
+        /// Throws until modules are loaded, and ControlConfigure shows the message. With no ini
         /// content, no flags are written and no error is raised.
         /// </summary>
         public void UpdateData()

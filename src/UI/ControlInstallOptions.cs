@@ -23,7 +23,7 @@ namespace PrinoDor.Installer.UI
         TabPage tabPage1;
         private Panel panel1;
         private Label labelAlongside;
-        private Button buttonAlongsize;
+        private Button buttonAlongside;
         private Label labelReplace;
         private Button buttonReplace;
         private Panel panel;
@@ -39,7 +39,7 @@ namespace PrinoDor.Installer.UI
             tabPage1 = new TabPage();
             panel1 = new Panel();
             labelAlongside = new Label();
-            buttonAlongsize = new Button();
+            buttonAlongside = new Button();
             labelReplace = new Label();
             buttonReplace = new Button();
             mainPanel.SuspendLayout();
@@ -112,7 +112,7 @@ namespace PrinoDor.Installer.UI
             // panel1
             // 
             panel1.Controls.Add(labelAlongside);
-            panel1.Controls.Add(buttonAlongsize);
+            panel1.Controls.Add(buttonAlongside);
             panel1.Controls.Add(labelReplace);
             panel1.Controls.Add(buttonReplace);
             panel1.Dock = System.Windows.Forms.DockStyle.Fill;
@@ -130,15 +130,15 @@ namespace PrinoDor.Installer.UI
             labelAlongside.TabIndex = 3;
             labelAlongside.Text = "Install new one alongside";
             // 
-            // buttonAlongsize
+            // buttonAlongside
             // 
-            buttonAlongsize.Location = new System.Drawing.Point(21, 142);
-            buttonAlongsize.Name = "buttonAlongsize";
-            buttonAlongsize.Size = new System.Drawing.Size(125, 46);
-            buttonAlongsize.TabIndex = 2;
-            buttonAlongsize.Text = "Alongside";
-            buttonAlongsize.UseVisualStyleBackColor = true;
-            buttonAlongsize.Click += buttonAlongsize_Click;
+            buttonAlongside.Location = new System.Drawing.Point(21, 142);
+            buttonAlongside.Name = "buttonAlongside";
+            buttonAlongside.Size = new System.Drawing.Size(125, 46);
+            buttonAlongside.TabIndex = 2;
+            buttonAlongside.Text = "Alongside";
+            buttonAlongside.UseVisualStyleBackColor = true;
+            buttonAlongside.Click += buttonAlongside_Click;
             // 
             // labelReplace
             // 
@@ -188,7 +188,7 @@ namespace PrinoDor.Installer.UI
             this.Close();
         }
 
-        private void buttonAlongsize_Click(object sender, EventArgs e)
+        private void buttonAlongside_Click(object sender, EventArgs e)
         {
             InstallationType = InstallationType.AlongSide;
             EnvOptions = new EnvOptions() { Append = true, Edit = true, ClearAll = false };
