@@ -190,7 +190,6 @@ namespace PrinoDor.Installer.Lib
             if (directories.Length == 1 && Directory.GetFiles(tempPath).Length == 0) // Wrapped
             {
                 string zipFileName = Path.GetFileNameWithoutExtension(zipFilePath);
-                string singleFolderName = Path.GetFileName(directories[0]);
                 Directory.Move(directories[0], Path.Combine(extractionPath, zipFileName));
                 Directory.Delete(tempPath, true);
 

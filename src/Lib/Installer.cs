@@ -62,7 +62,6 @@ namespace PrinoDor.Installer.Lib
 
         public virtual void MarkInstalledProducts(IList<Product> products, bool isUser = false, HttpClient client = null)
         {
-            var token = _session.GetToken();
             var installedProducts = Products.GetInstalledProducts(isUser);
             foreach (InstalledProduct installedProduct in installedProducts)
             {

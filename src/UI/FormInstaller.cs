@@ -81,7 +81,7 @@ namespace PrinoDor.Installer.UI
 
             // panelToolbox
             this.panelToolbox.Controls.Add(this.buttonBack);
-            this.panelToolbox.Anchor = ((AnchorStyles)((AnchorStyles.Bottom | AnchorStyles.Left)));
+            this.panelToolbox.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             this.panelToolbox.Name = "panelToolbox";
             this.panelToolbox.Size = new System.Drawing.Size(186, 40);
             this.panelToolbox.Location = new System.Drawing.Point(0, this.mainPanel.Height - panelToolbox.Height);
@@ -577,10 +577,9 @@ namespace PrinoDor.Installer.UI
 
                 // The RepositoryException may arrive wrapped in an AggregateException or be thrown
                 // directly, so both shapes are checked.
-                var unauthorized = aggregateException?.Flatten().InnerExceptions.OfType<RepositoryException>().FirstOrDefault();
-                if (unauthorized == null)
-                    unauthorized = ex as RepositoryException;
-                var rex = unauthorized;
+                var rex = aggregateException?.Flatten().InnerExceptions.OfType<RepositoryException>().FirstOrDefault();
+                if (rex == null)
+                    rex = ex as RepositoryException;
                 int? code = (int?)rex?.StatusCode;
                 // The code is null when no RepositoryException was found. Null is neither 401 nor
                 // 403, so the original exception is rethrown unchanged.
